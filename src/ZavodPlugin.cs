@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 using LormeDor.Front.Plugin.Zavod.Models;
 using LormeDor.Front.Plugin.Zavod.Models.Cache;
 using LormeDor.Front.Plugin.Zavod.Properties;
-using static LormeDor.Front.Plugin.Zavod.Models.Zavod;
+using LormeDor.Front.Plugin.Zavod.Models.Zavod;
 using Resto.Front.Api.Data.Common;
 
 namespace LormeDor.Front.Plugin.Zavod
