@@ -1,0 +1,39 @@
+using System.Linq;
+using LormeDor.Front.Plugin.Zavod;
+using Resto.Front.Api;
+using Xunit;
+
+namespace Zavod.Tests
+{
+    public class StartTests : FrontFixture
+    {
+        [Fact]
+        public void Start_RegistersPaymentSystemAndButtonAndReadsVouchers()
+        {
+            Assert.Contains(Operations.PaymentSystems, p => p.PaymentSystemKey == "Plugin Zavod");
+            Assert.True(Operations.Buttons.ContainsKey("Поиск по таб.номеру"));
+            Assert.Contains("ZavodPlugin started!", HostOutput.ToString());
+            Assert.Equal("Zavod1", ZavodPlugin.Settings.PaymentTypeName);
+            Assert.Equal(new[] { "standard", "enchanced", "milk" }, ZavodPlugin.Settings.Vouchers.Select(v => v.Type));
+            var milk = ZavodPlugin.Settings.Vouchers.Single(v => v.DisplayName == "Молоко");
+            Assert.Equal("Zavod2", milk.PaymentTypeName);
+            Assert.Equal("Молоко", milk.GetDish().Name);
+            Assert.False(PluginContext.IsShutdown);
+        }
+
+        [Fact]
+        public void Start_WithoutExternalPaymentType_ShutsDown()
+        {
+            PluginContext.Initialize(new OperationService(System.IO.TextWriter.Null), Notifications, Log, Integration);
+            try
+            {
+                new ZavodPlugin();
+                Assert.True(PluginContext.IsShutdown);
+            }
+            finally
+            {
+                PluginContext.Initialize(Operations, Notifications, Log, Integration);
+            }
+        }
+    }
+}
