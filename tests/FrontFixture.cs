@@ -42,7 +42,7 @@ namespace Zavod.Tests
             listener.Start();
             var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
             listener.Stop();
-            Server = new MicroserviceServer(url + "/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"), ServerLog);
+            Server = new MicroserviceServer(url + "/", Path.Combine(Path.GetDirectoryName(typeof(FrontFixture).Assembly.Location), "data.json"), ServerLog);
             Server.Start();
             Settings.Default["apiURL"] = url;
             Settings.Default["password"] = "catering-stand-in";
