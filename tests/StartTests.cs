@@ -24,7 +24,7 @@ namespace Zavod.Tests
         [Fact]
         public void Start_WithoutExternalPaymentType_ShutsDown()
         {
-            PluginContext.Initialize(new OperationService(System.IO.TextWriter.Null), Notifications, Log, Integration);
+            PluginContext.Initialize(new OperationService(System.IO.TextWriter.Null), new NotificationService(), Log, Integration);
             try
             {
                 new ZavodPlugin();

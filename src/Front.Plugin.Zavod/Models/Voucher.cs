@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Payments;
@@ -14,8 +15,10 @@ namespace LormeDor.Front.Plugin.Zavod.Models
         public string Type { get; set; }
         public string DishBarCode { get; set; }
         
+        [JsonProperty]
         private Guid DishId { get; set; }
         public string PaymentTypeName { get; set; }
+        [JsonProperty]
         private Guid PaymentTypeId { get; set; }
 
         public Voucher(string displayName,
