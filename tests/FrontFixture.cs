@@ -23,7 +23,6 @@ namespace Zavod.Tests
         protected static readonly NotificationService Notifications = new NotificationService();
         protected static readonly Log Log = new Log(TextWriter.Null);
         protected static readonly Integration Integration = new Integration { DataStorageDirectoryPath = Path.Combine(Path.GetTempPath(), "zavod-tests-" + Guid.NewGuid()) };
-        protected static readonly ZavodPlugin Plugin;
 
         protected readonly StringWriter ServerLog = new StringWriter();
         protected readonly MicroserviceServer Server;
@@ -33,7 +32,7 @@ namespace Zavod.Tests
         {
             FrontHost.Program.FillCatalog(Operations);
             PluginContext.Initialize(Operations, Notifications, Log, Integration);
-            Plugin = new ZavodPlugin();
+            new ZavodPlugin();
         }
 
         protected FrontFixture()

@@ -76,7 +76,7 @@ namespace FrontHost
                                     break;
                                 case "add":
                                     var product = operations.Products.First(p => p.BarcodeContainers[0].Barcode == words[1]);
-                                    order.Items.Add(new OrderProductItem { Product = product, Amount = 1, Price = product.Price, Guest = order.Guests[0] });
+                                    order.Items.Add(new OrderProductItem { Product = product, Amount = 1, Price = product.Price });
                                     break;
                                 case "remove":
                                     order.Items.Remove(order.Items.First(i => i.Product.BarcodeContainers[0].Barcode == words[1]));

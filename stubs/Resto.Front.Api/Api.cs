@@ -67,10 +67,7 @@ namespace Resto.Front.Api.Attributes
     {
         public PluginLicenseModuleIdAttribute(int moduleId)
         {
-            ModuleId = moduleId;
         }
-
-        public int ModuleId { get; }
     }
 }
 
@@ -160,7 +157,7 @@ namespace Resto.Front.Api.Data.Payments
         string Name { get; }
     }
 
-    public interface IPaymentItem : IEntity
+    public interface IPaymentItem
     {
         IPaymentType Type { get; }
         decimal Sum { get; }
@@ -176,7 +173,7 @@ namespace Resto.Front.Api.Data.Orders
         IReadOnlyList<Guest> Guests { get; }
     }
 
-    public interface IOrderProductItem : IEntity
+    public interface IOrderProductItem
     {
         IProduct Product { get; }
         decimal Cost { get; }
@@ -184,7 +181,6 @@ namespace Resto.Front.Api.Data.Orders
 
     public class Guest
     {
-        public string Name { get; set; }
     }
 }
 

@@ -57,7 +57,7 @@ namespace Resto.Front.Api
     }
 
     /// <summary>
-    /// Уведомление хоста: подписчики вызываются при Raise, обработчик с результатом true обработал событие.
+    /// Уведомление хоста: подписчики вызываются при Raise.
     /// </summary>
     public class Notification<T>
     {
@@ -71,15 +71,7 @@ namespace Resto.Front.Api
             return new Subscription(() => _handlers.Remove(handler));
         }
 
-        public bool Raise(T args)
-        {
-            var handled = false;
-            foreach (var handler in _handlers.ToList())
-            {
-                handled |= handler(args);
-            }
-            return handled;
-        }
+        public void Raise(T args) => _handlers.ToList().ForEach(handler => handler(args));
     }
 
     public class NotificationService
@@ -126,7 +118,6 @@ namespace Resto.Front.Api
 
     public class Credentials : ICredentials
     {
-        public string Pin { get; set; }
     }
 
     public class OperationService : IOperationService
@@ -142,7 +133,6 @@ namespace Resto.Front.Api
         public TerminalsGroup TerminalsGroup { get; } = new TerminalsGroup { Name = "Столовая", PriceCategory = new PriceCategory() };
         public List<Product> Products { get; } = new List<Product>();
         public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
-        public List<Order> Orders { get; } = new List<Order>();
         public Dictionary<string, Action<(IOrder, IOperationService, IViewManager)>> Buttons { get; } = new Dictionary<string, Action<(IOrder, IOperationService, IViewManager)>>();
         public List<IPaymentProcessor> PaymentSystems { get; } = new List<IPaymentProcessor>();
 
@@ -162,7 +152,7 @@ namespace Resto.Front.Api
 
         public void AddNotificationMessage(string message, string source) => _out.WriteLine($"[{source}] {message}");
 
-        public ICredentials AuthenticateByPin(string pin) => new Credentials { Pin = pin };
+        public ICredentials AuthenticateByPin(string pin) => new Credentials();
 
         public IEditSession CreateEditSession() => new EditSession();
 
@@ -179,12 +169,7 @@ namespace Resto.Front.Api
 
         public IProduct GetProductById(Guid id) => Products.FirstOrDefault(p => p.Id == id);
 
-        public Order OpenOrder()
-        {
-            var order = new Order(++_lastOrderNumber);
-            Orders.Add(order);
-            return order;
-        }
+        public Order OpenOrder() => new Order(++_lastOrderNumber);
 
         /// <summary>
         /// Кассир добавляет оплату: платёжная система её типа узнаёт об этом.
@@ -228,7 +213,7 @@ namespace Resto.Front.Api
 
         public IOrderProductItem AddOrderProductItem(decimal amount, IProduct product, IOrder order, Guest guest, object productSize, decimal? price = null)
         {
-            var item = new OrderProductItem { Product = product, Amount = amount, Price = price ?? product.Price, Guest = guest };
+            var item = new OrderProductItem { Product = product, Amount = amount, Price = price ?? product.Price };
             _changes.Add(() => ((Order)order).Items.Add(item));
             return item;
         }
@@ -341,16 +326,13 @@ namespace Resto.Front.Api
             Sum = sum;
         }
 
-        public Guid Id { get; } = Guid.NewGuid();
         public IPaymentType Type { get; }
         public decimal Sum { get; set; }
     }
 
     public class OrderProductItem : IOrderProductItem
     {
-        public Guid Id { get; } = Guid.NewGuid();
         public IProduct Product { get; set; }
-        public Guest Guest { get; set; }
         public decimal Amount { get; set; }
         public decimal Price { get; set; }
         public decimal Cost => Amount * Price;
@@ -363,7 +345,7 @@ namespace Resto.Front.Api
         public Order(int number)
         {
             Number = number;
-            Guests.Add(new Guest { Name = "Гость 1" });
+            Guests.Add(new Guest());
         }
 
         public Guid Id { get; } = Guid.NewGuid();
