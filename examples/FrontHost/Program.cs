@@ -42,11 +42,12 @@ namespace FrontHost
             var notifications = new NotificationService();
             var view = new ViewManager(Console.In, Console.Out);
             var dataDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PluginData");
+            var logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin.log");
             FillCatalog(operations);
-            using (var logWriter = File.AppendText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin.log")))
+            using (var logWriter = File.AppendText(logFile))
             {
                 PluginContext.Initialize(operations, notifications, new Log(logWriter), new Integration { DataStorageDirectoryPath = dataDirectory });
-                Console.WriteLine("Журнал плагина: " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin.log"));
+                Console.WriteLine("Журнал плагина: " + logFile);
                 using (new ZavodPlugin())
                 {
                     if (PluginContext.IsShutdown)
