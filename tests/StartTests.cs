@@ -22,16 +22,26 @@ namespace Zavod.Tests
         }
 
         [Fact]
-        public void Start_WithoutExternalPaymentType_ShutsDown()
+        public void Start_WithoutExternalPaymentType_ShutsDown_ButNotForVoucherDishNotInCatalog()
         {
-            PluginContext.Initialize(new OperationService(System.IO.TextWriter.Null), new NotificationService(), Log, Integration);
+            var settings = ZavodPlugin.Settings;
+            var operations = new OperationService(System.IO.TextWriter.Null);
+            PluginContext.Initialize(operations, new NotificationService(), Log, Integration);
             try
             {
                 new ZavodPlugin();
                 Assert.True(PluginContext.IsShutdown);
+
+                FrontHost.Program.FillCatalog(operations);
+                operations.Products.RemoveAll(p => p.Name == "Молоко");
+                PluginContext.Initialize(operations, new NotificationService(), Log, Integration);
+                new ZavodPlugin();
+                Assert.False(PluginContext.IsShutdown);
+                Assert.Null(ZavodPlugin.Settings.Vouchers.Single(v => v.Type == "milk").GetDish());
             }
             finally
             {
+                ZavodPlugin.Settings = settings;
                 PluginContext.Initialize(Operations, Notifications, Log, Integration);
             }
         }

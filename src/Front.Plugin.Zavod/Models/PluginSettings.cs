@@ -63,11 +63,11 @@ namespace LormeDor.Front.Plugin.Zavod.Models
                         
                         if (value.Length == 4)
                         {
-                            Vouchers.Add(new Voucher(value[0].Trim(), value[1].Trim(), value[2].Trim(), dish.Id, entryPaymentType.Name, entryPaymentType.Id, value[3].Trim()));
+                            Vouchers.Add(new Voucher(value[0].Trim(), value[1].Trim(), value[2].Trim(), dish?.Id ?? Guid.Empty, entryPaymentType.Name, entryPaymentType.Id, value[3].Trim()));
                         }
                         else
                         {
-                            Vouchers.Add(new Voucher(value[0].Trim(), value[1].Trim(), value[2].Trim(), dish.Id, entryPaymentType.Name, entryPaymentType.Id));
+                            Vouchers.Add(new Voucher(value[0].Trim(), value[1].Trim(), value[2].Trim(), dish?.Id ?? Guid.Empty, entryPaymentType.Name, entryPaymentType.Id));
                         }
                     }
                 }
