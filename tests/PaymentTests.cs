@@ -20,6 +20,7 @@ namespace Zavod.Tests
             Slide("1A2B3C", "1\n");
 
             GoToPaymentScreen();
+            GoToPaymentScreen();
 
             var payment = Order.Payments.Single();
             Assert.Equal(("Zavod1", 150m), (payment.Type.Name, payment.Sum));

@@ -171,6 +171,7 @@ namespace Resto.Front.Api.Data.Orders
         int Number { get; }
         IReadOnlyList<IOrderProductItem> Items { get; }
         IReadOnlyList<Guest> Guests { get; }
+        IReadOnlyList<IPaymentItem> Payments { get; }
     }
 
     public interface IOrderProductItem

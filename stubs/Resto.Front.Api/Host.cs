@@ -358,5 +358,6 @@ namespace Resto.Front.Api
 
         IReadOnlyList<IOrderProductItem> IOrder.Items => Items;
         IReadOnlyList<Guest> IOrder.Guests => Guests;
+        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
     }
 }
