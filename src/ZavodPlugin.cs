@@ -170,10 +170,14 @@ namespace LormeDor.Front.Plugin.Zavod
             System.Threading.Thread.Sleep(1000);
             try
             {
-                obj.Item3.AddNotificationMessage($"Добавлена оплата на сумму {sumList.Sum(p => p.Value)}", "ZavodPlugin");
                 obj.Item3.SubmitChanges(PluginContext.Operations.AuthenticateByPin(Settings.UserPin), editSession);
+                obj.Item3.AddNotificationMessage($"Добавлена оплата на сумму {sumList.Sum(p => p.Value)}", "ZavodPlugin");
             }
-            catch (Exception) { }
+            catch (Exception err)
+            {
+                obj.Item4.ShowErrorPopup($"Не удалось добавить оплату.\n{err.Message}");
+                PluginContext.Log.Error($"Error {err}");
+            }
         }
 
         /// <summary>
