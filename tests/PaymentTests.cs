@@ -81,7 +81,7 @@ namespace Zavod.Tests
         }
 
         [Fact]
-        public void Pay_TicketAlreadyUsed_Fails()
+        public void Pay_TicketAlreadyUsedOrServerDown_Fails()
         {
             var secondOrder = Operations.OpenOrder();
             Slide("1A2B3C", "1\n");
@@ -94,6 +94,10 @@ namespace Zavod.Tests
 
             Assert.Contains("Не удалось произвести списание талона.\nТалон 1 не новый: used", screen.ToString());
             Assert.False(secondOrder.IsClosed);
+
+            Server.Dispose();
+            Assert.False(Operations.Pay(secondOrder, View("", out screen)));
+            Assert.Contains("Не удалось произвести списание талона.\nConnection refused", screen.ToString());
         }
     }
 }

@@ -198,7 +198,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Zavod
                 PluginContext.Log.Error($"{ZavodPlugin.ErrorString}\n{ex}");
                 return "RequestError: \n" + ZavodPlugin.ErrorString;
             }
-            catch (WebException ex)
+            catch (HttpRequestException ex)
             {
                 PluginContext.Log.Error($"{ex}");
                 ZavodPlugin.ErrorString = ex.Message;
