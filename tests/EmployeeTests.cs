@@ -52,7 +52,8 @@ namespace Zavod.Tests
         {
             Assert.Empty(ApiClient.GetVouchers(103));
 
-            ApiClient.CreateVoucher(103, "milk");
+            Assert.True(ApiClient.CreateVoucher(103, "milk"));
+            Assert.False(ApiClient.CreateVoucher(999, "milk"));
 
             var voucher = ApiClient.GetVouchers(103).Single();
             Assert.Equal("milk", voucher.Type);

@@ -94,11 +94,12 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Zavod
             return null;
         }
 
-        public static void CreateVoucher(int employeeId, string type)
+        public static bool CreateVoucher(int employeeId, string type)
         {
             try
             {
                 string result = SendReuestAsync("/microservice/v1/mealTicket", JsonConvert.SerializeObject(new RequestRootEntity(new RequestCreateVoucher(employeeId, type))), "POST").Result;
+                return !result.Contains("RequestError:") && JObject.Parse(result)["status"].Value<string>() != "error";
             }
             catch (Exception ex)
             {
@@ -106,7 +107,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Zavod
                 ZavodPlugin.ErrorString = ex.Message;
             }
 
-            return;
+            return false;
         }
 
         public static async Task  WrightOffVoucher(ResponseVoucher voucher, int orderNumber, Guid orderId)
