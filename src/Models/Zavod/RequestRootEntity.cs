@@ -66,7 +66,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Zavod
         [JsonProperty("type")]
         public string Type { get; set; }
         [JsonProperty("creatorName")]
-        public string СreatorName => "iiko";
+        public string CreatorName => "iiko";
     }
     
     public class RequestUseVouchers
