@@ -159,14 +159,13 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Zavod
                 };
 
                 Uri uri = new Uri(ZavodPlugin.Settings.Microservice.URL + urlAdditionalSting);
-                HttpClient cl = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(ZavodPlugin.Settings.Microservice.ApiRequestTimeOut) };
+                HttpClient client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(ZavodPlugin.Settings.Microservice.ApiRequestTimeOut) };
 
-                HttpClient _client = cl;
                 var auth = GetBasicAuth();
 
                 if (ZavodPlugin.Settings.Microservice.ApiRequestsLogging)
                 {
-                    PluginContext.Log.Info($"{"Request =>=>=> '"}{method} - {ZavodPlugin.Settings.Microservice.URL + urlAdditionalSting}'\n{JsonConvert.SerializeObject(json)}");
+                    PluginContext.Log.Info($"Request =>=>=> '{method} - {ZavodPlugin.Settings.Microservice.URL + urlAdditionalSting}'\n{JsonConvert.SerializeObject(json)}");
                 }
 
                 var request = new HttpRequestMessage()
@@ -176,9 +175,9 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Zavod
                     Content = new StringContent(json, Encoding.UTF8, "application/json"),
                 };
 
-                _client.DefaultRequestHeaders.Add("Authorization", auth);
+                client.DefaultRequestHeaders.Add("Authorization", auth);
 
-                var response = await _client.SendAsync(request);
+                var response = await client.SendAsync(request);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -188,7 +187,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Zavod
 
                 if (ZavodPlugin.Settings.Microservice.ApiRequestsLogging)
                 {
-                    PluginContext.Log.Info($"{ "Response <=<=<= '" }StatusCode '{ response.StatusCode}'\n'{ res}'");
+                    PluginContext.Log.Info($"Response <=<=<= 'StatusCode '{response.StatusCode}'\n'{res}'");
                 }
 
                 return res;
