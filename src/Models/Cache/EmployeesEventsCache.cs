@@ -19,7 +19,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Cache
         private readonly string _cacheFilePath;
         private IDisposable _subscription;
 
-        private List<EmployeeEvent> _dictionary = new List<EmployeeEvent>();
+        private List<EmployeeEvent> _employeeEvents = new List<EmployeeEvent>();
 
         static Queue queue = new Queue();
 
@@ -43,17 +43,16 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Cache
                 {
                     PluginContext.Log.Info($"Loading cache from file {_cacheFilePath}...");
 
-                    var dictionary = JsonConvert.DeserializeObject<List<EmployeeEvent>>(File.ReadAllText(_cacheFilePath));  
-                    _dictionary = dictionary;
+                    _employeeEvents = JsonConvert.DeserializeObject<List<EmployeeEvent>>(File.ReadAllText(_cacheFilePath));
 
-                    foreach (var item in _dictionary)
+                    foreach (var item in _employeeEvents)
                     {
                         PluginContext.Log.Info($"{item.OrderId} - {item.Employee.Name}");
                     }
                 }
                 catch (Exception)   // Если не удалось загрузить кеш из файла, переименовываем испорченный файл и создаем новый список
                 {
-                    _dictionary = new List<EmployeeEvent>();
+                    _employeeEvents = new List<EmployeeEvent>();
                     var newFileName = _cacheFilePath.Remove(_cacheFilePath.LastIndexOf(".json"), 5) + $"-{DateTime.Now:dd-MM-yyyy-HH-mm}-bug.json";
                     File.Move(_cacheFilePath, newFileName);
                     PluginContext.Log.Error($"Error loading, old file was renamed to {newFileName}");
@@ -76,7 +75,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Cache
         /// </summary>
         public bool Contains(EmployeeEvent employeeEvent)
         {
-            return _dictionary.FirstOrDefault((i) => i.OrderId == employeeEvent.OrderId && i.Employee.HumanId == employeeEvent.Employee.HumanId) != null;
+            return _employeeEvents.FirstOrDefault((i) => i.OrderId == employeeEvent.OrderId && i.Employee.HumanId == employeeEvent.Employee.HumanId) != null;
         }
 
         public void Delete(EmployeeEvent employeeEvent)
@@ -84,7 +83,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Cache
             if (Contains(employeeEvent))
             {
                 PluginContext.Log.Info($"Info about order ({employeeEvent.OrderId}) deleted from cache ");
-                _dictionary.Remove(employeeEvent);
+                _employeeEvents.Remove(employeeEvent);
                 SerializeCacheToFileAsync();
             }
         }
@@ -106,20 +105,20 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Cache
 
         private void Add(EmployeeEvent item)
         {
-            _dictionary.Add(item);
+            _employeeEvents.Add(item);
             PluginContext.Log.Info($"Info about order ({item.OrderId}) added to cache");
             SerializeCacheToFileAsync();
         }
 
         public EmployeeEvent GetEmployeeEvent(Guid orderId)
         {
-            return _dictionary.FirstOrDefault((i) => i.OrderId == orderId);
+            return _employeeEvents.FirstOrDefault((i) => i.OrderId == orderId);
         }
 
 
         private void Update(EmployeeEvent item)
         {
-            var updatedItem = _dictionary.First((i) => i.OrderId == item.OrderId && i.Employee.HumanId == item.Employee.HumanId);
+            var updatedItem = _employeeEvents.First((i) => i.OrderId == item.OrderId && i.Employee.HumanId == item.Employee.HumanId);
             SerializeCacheToFileAsync();
         }
 
@@ -130,14 +129,14 @@ namespace LormeDor.Front.Plugin.Zavod.Models.Cache
 
         private void Clear()
         {
-            _dictionary.Clear();
+            _employeeEvents.Clear();
             SerializeCacheToFileAsync();
         }
 
         private void SerializeCacheToFileAsync()
         {
             queue.Enqueue(() => {
-                File.WriteAllText(_cacheFilePath, JsonConvert.SerializeObject(_dictionary));
+                File.WriteAllText(_cacheFilePath, JsonConvert.SerializeObject(_employeeEvents));
             });
         }
         #endregion
