@@ -160,8 +160,8 @@ namespace LormeDor.Front.Plugin.Zavod
 
             foreach (var pay in sumList)
             {
-                var newPaymentStub = obj.Item1.Payments.FirstOrDefault(p => p.Type.Id == pay.Key.Id) ?? editSession.AddPaymentItem(pay.Value, null, pay.Key, obj.Item1);
-                editSession.ChangePaymentItemSum(pay.Value, pay.Value, pay.Value, newPaymentStub, obj.Item1);
+                var paymentItem = obj.Item1.Payments.FirstOrDefault(p => p.Type.Id == pay.Key.Id) ?? editSession.AddPaymentItem(pay.Value, null, pay.Key, obj.Item1);
+                editSession.ChangePaymentItemSum(pay.Value, pay.Value, pay.Value, paymentItem, obj.Item1);
  
                 PluginContext.Log.Info($"In order added pyament type \"{pay.Key.Name}\" whith summ {pay.Value}");
             }
@@ -353,7 +353,7 @@ namespace LormeDor.Front.Plugin.Zavod
             }
             catch (Exception err)
             {
-                vm.ShowErrorPopup($"{err.Message}" ?? "");
+                vm.ShowErrorPopup(err.Message);
                 PluginContext.Log.Error($"Error {err}");
             }
 
