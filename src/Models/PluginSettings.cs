@@ -54,7 +54,7 @@ namespace LormeDor.Front.Plugin.Zavod.Models
                     foreach (var voucher in Settings.Default.vouchers)
                     {
                         var value = voucher.ToString().Split(';');
-                        var dish = products.FirstOrDefault((p => p.BarcodeContainers.FirstOrDefault()?.Barcode == value[2].Trim()));
+                        var dish = products.FirstOrDefault(p => p.BarcodeContainers.FirstOrDefault()?.Barcode == value[2].Trim());
                         if (dish == null)
                         {
                             PluginContext.Log.Error("Voucher " + value[1] + " whith barcode \"" + value[2] +
